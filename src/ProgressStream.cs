@@ -25,6 +25,7 @@ namespace nscb_mtp
             this.copiedSize = 0;
             this.filesize = filesize; // In Bytes
             this.device = device;
+            this._seek_ = _seek_;
         }
 
         public Stream BaseStream { get { return stream; } }
