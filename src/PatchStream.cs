@@ -180,7 +180,7 @@ namespace nscb_mtp
             {
                 using (FileStream fs = File.OpenRead(lfilepath[0]))
                 {
-
+                    fs.Position = copiedSize;
                     r = fs.Read(buffer, (int)offset, (int)count);
                     offset += count;
                     buffer = buffer2;
@@ -193,17 +193,15 @@ namespace nscb_mtp
             {
                 if (x == 0)
                 {
-                    offset = loff1[1];
                     x = 1;
-                    // Records copiedSize at the switch, which is the base for the offset below.
+                    // Records copiedSize at the switch, which is the base for the position below.
                     prsize = copiedSize;
                 }
-                // The offset is the number of bytes read since the switch plus loff1[1]. For
-                // example, prsize 1000, copiedSize 1500 and loff1[1] 16 give offset 516. offset
-                // plus count must fit in the 81920-byte buffer2, or Read throws.
-                offset = (int)copiedSize - (int)prsize + loff1[1];
-                r = stream.Read(buffer2, offset, count);
-                buffer = buffer2;
+                // The wrapped stream is read from the number of bytes read since the switch plus
+                // loff1[1], into the caller's buffer. For example, prsize 1000, copiedSize 1500
+                // and loff1[1] 16 give position 516.
+                stream.Position = copiedSize - prsize + loff1[1];
+                r = stream.Read(buffer, offset, count);
                 copiedSize += r;
             }
             // test counts down from 50, so progress prints once every 51 calls rather than on
