@@ -81,9 +81,9 @@ namespace nscb_mtp
                     // Minutes left. The byte difference is divided as an integer before the float
                     // speed, e.g. 900 MiB left at 10 gives 1.5, shown as 1 min 30 s.
                     float left0 = (filesize - copiedSize )/1024/1024/speed/60;
-                    // Only a positive estimate replaces the stored one. Otherwise the display
-                    // keeps the previous value.
-                    if (left0 > 0) { left = left0; }
+                    // Only a positive estimate at a speed above zero replaces the stored one.
+                    // Otherwise the display keeps the previous value.
+                    if (left0 > 0 && speed > 0) { left = left0; }
                     left_min = (int)left;
                     double left_temp = (left - Math.Truncate(left)) * 60;
                     left_seconds = (int)left_temp;
