@@ -49,16 +49,15 @@ namespace nscb_mtp
 
                     if (count != 0)
                     {
-                        string a = sr.ReadLine();
-                        string[] b = a.Split('|');
+                        string[] fields = sr.ReadLine().Split('|');
                         // The step field must fit in a 16-bit integer. A field that is not a
                         // number throws a FormatException and aborts construction.
-                        lstep.Add(Int16.Parse(b[0]));
-                        lfilepath.Add(b[1]);
-                        lsize.Add(Int64.Parse(b[2]));
-                        ltargetsize.Add(Int64.Parse(b[3]));
-                        loff1.Add(Int32.Parse(b[4]));
-                        loff2.Add(Int32.Parse(b[5]));
+                        lstep.Add(Int16.Parse(fields[0]));
+                        lfilepath.Add(fields[1]);
+                        lsize.Add(Int64.Parse(fields[2]));
+                        ltargetsize.Add(Int64.Parse(fields[3]));
+                        loff1.Add(Int32.Parse(fields[4]));
+                        loff2.Add(Int32.Parse(fields[5]));
                     }
 
                     else
