@@ -211,8 +211,8 @@ namespace nscb_mtp
                 {
                     float percentage = ((float)copiedSize / (float)filesize) * (float)100;
                     // Rounds to two decimals. For example, 1 of 3 bytes gives 33.33.
-                    float xx = (float)Math.Round(percentage * 100) / 100;
-                    Console.Write("\r   Transferring {0} bytes of {1} - {2}%", copiedSize, filesize, xx);
+                    float percentageok = (float)Math.Round(percentage * 100) / 100;
+                    Console.Write("\r   Transferring {0} bytes of {1} - {2}%", copiedSize, filesize, percentageok);
                 }
                 else
                     Console.Write("\r   {0} bytes of {1}", copiedSize, "unknown");
@@ -225,8 +225,8 @@ namespace nscb_mtp
                 if (filesize != -1)
                 {
                     float percentage = ((float)copiedSize / (float)filesize) * (float)100;
-                    float xx = (float)Math.Round(percentage * 100) / 100;
-                    Console.Write("\r   Transferring {0} bytes of {1} - {2}%", copiedSize, filesize, xx);
+                    float percentageok = (float)Math.Round(percentage * 100) / 100;
+                    Console.Write("\r   Transferring {0} bytes of {1} - {2}%", copiedSize, filesize, percentageok);
                 }
                 else
                     Console.Write("\r   {0} bytes of {1}", copiedSize, "unknown");
@@ -240,8 +240,8 @@ namespace nscb_mtp
                     if (filesize != -1)
                     {
                         float percentage = ((float)copiedSize / (float)filesize) * (float)100;
-                        float xx = (float)Math.Round(percentage * 100) / 100;
-                        Console.Write("\r   Transferring {0} bytes of {1} - {2}", copiedSize, filesize, xx.ToString() + "%   ");
+                        float percentageok = (float)Math.Round(percentage * 100) / 100;
+                        Console.Write("\r   Transferring {0} bytes of {1} - {2}", copiedSize, filesize, percentageok.ToString() + "%   ");
                     }
                     else
                         Console.Write("\r   Transferred {0} bytes {1}", copiedSize, "         ");
@@ -275,8 +275,8 @@ namespace nscb_mtp
                 if (filesize != -1)
                 {
                     float percentage = ((float)copiedSize / (float)filesize) * (float)100;
-                    float xx = (float)Math.Round(percentage * 100) / 100;
-                    Console.Write("\r   Transferring {0} bytes of {1} - {2}%", copiedSize, filesize, xx);
+                    float percentageok = (float)Math.Round(percentage * 100) / 100;
+                    Console.Write("\r   Transferring {0} bytes of {1} - {2}%", copiedSize, filesize, percentageok);
                 }
                 else
                     Console.Write("\r   {0} bytes of {1}", copiedSize, "unknown");
@@ -289,8 +289,8 @@ namespace nscb_mtp
                 if (filesize != -1)
                 {
                     float percentage = ((float)copiedSize / (float)filesize) * (float)100;
-                    float xx = (float)Math.Round(percentage * 100) / 100;
-                    Console.Write("\r   Transferring {0} bytes of {1} - {2}%", copiedSize, filesize, xx);
+                    float percentageok = (float)Math.Round(percentage * 100) / 100;
+                    Console.Write("\r   Transferring {0} bytes of {1} - {2}%", copiedSize, filesize, percentageok);
                 }
                 else
                     Console.Write("\r   {0} bytes of {1}", copiedSize, "unknown");
@@ -304,8 +304,8 @@ namespace nscb_mtp
                     if (filesize != -1)
                     {
                         float percentage = ((float)copiedSize / (float)filesize) * (float)100;
-                        float xx = (float)Math.Round(percentage * 100) / 100;
-                        Console.Write("\r   Transferring {0} bytes of {1} - {2}", copiedSize, filesize, xx.ToString() + "%   ");
+                        float percentageok = (float)Math.Round(percentage * 100) / 100;
+                        Console.Write("\r   Transferring {0} bytes of {1} - {2}", copiedSize, filesize, percentageok.ToString() + "%   ");
                     }
                     else
                         Console.Write("\r   Transferred {0} bytes {1}", copiedSize, "         ");
