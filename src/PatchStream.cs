@@ -27,7 +27,7 @@ namespace nscb_mtp
         private int trigger = 0;
         private int step = 0;
         private byte[] buffer2 = new byte[81920];
-        private int x = 0;
+        private int switched = 0;
         private long prsize = 0;
 
         public PatchStream(Stream stream, string csvfile, long filesize = -1, MediaDevice device = null)
@@ -190,9 +190,9 @@ namespace nscb_mtp
             }
             else if (step == 1)
             {
-                if (x == 0)
+                if (switched == 0)
                 {
-                    x = 1;
+                    switched = 1;
                     // Records copiedSize at the switch, which is the base for the position below.
                     prsize = copiedSize;
                 }
