@@ -47,7 +47,6 @@ namespace nscb_mtp
         /// Elapsed time and speed are measured from when this object is created.
         /// </summary>
         DateTime time0 = DateTime.Now, time1 = DateTime.Now;
-        float bucketsize = 81920;
         float speed = 0, left = 0;
         int left_min = 0, left_seconds = 0;
 
