@@ -26,7 +26,6 @@ namespace nscb_mtp
         private int test = 50;
         private int trigger = 0;
         private int step = 0;
-        private byte[] buffer2 = new byte[81920];
         private int switched = 0;
         private long prsize = 0;
 
@@ -180,9 +179,7 @@ namespace nscb_mtp
                 using (FileStream fs = File.OpenRead(lfilepath[0]))
                 {
                     fs.Position = copiedSize;
-                    r = fs.Read(buffer, (int)offset, (int)count);
-                    offset += count;
-                    buffer = buffer2;
+                    r = fs.Read(buffer, offset, count);
                     copiedSize += r;
                     Console.Write(r.ToString() + "\n");
                     Console.Write(copiedSize.ToString() + "\n");
@@ -209,7 +206,7 @@ namespace nscb_mtp
             {
                 if (filesize != -1)
                 {
-                    float percentage = ((float)copiedSize / (float)filesize) * (float)100;
+                    float percentage = ((float)copiedSize / (float)filesize) * 100;
                     // Rounds to two decimals. For example, 1 of 3 bytes gives 33.33.
                     float percentageok = (float)Math.Round(percentage * 100) / 100;
                     Console.Write("\r   Transferring {0} bytes of {1} - {2}%", copiedSize, filesize, percentageok);
@@ -224,7 +221,7 @@ namespace nscb_mtp
             {
                 if (filesize != -1)
                 {
-                    float percentage = ((float)copiedSize / (float)filesize) * (float)100;
+                    float percentage = ((float)copiedSize / (float)filesize) * 100;
                     float percentageok = (float)Math.Round(percentage * 100) / 100;
                     Console.Write("\r   Transferring {0} bytes of {1} - {2}%", copiedSize, filesize, percentageok);
                 }
@@ -239,7 +236,7 @@ namespace nscb_mtp
                 {
                     if (filesize != -1)
                     {
-                        float percentage = ((float)copiedSize / (float)filesize) * (float)100;
+                        float percentage = ((float)copiedSize / (float)filesize) * 100;
                         float percentageok = (float)Math.Round(percentage * 100) / 100;
                         Console.Write("\r   Transferring {0} bytes of {1} - {2}", copiedSize, filesize, percentageok.ToString() + "%   ");
                     }
@@ -274,7 +271,7 @@ namespace nscb_mtp
             {
                 if (filesize != -1)
                 {
-                    float percentage = ((float)copiedSize / (float)filesize) * (float)100;
+                    float percentage = ((float)copiedSize / (float)filesize) * 100;
                     float percentageok = (float)Math.Round(percentage * 100) / 100;
                     Console.Write("\r   Transferring {0} bytes of {1} - {2}%", copiedSize, filesize, percentageok);
                 }
@@ -288,7 +285,7 @@ namespace nscb_mtp
             {
                 if (filesize != -1)
                 {
-                    float percentage = ((float)copiedSize / (float)filesize) * (float)100;
+                    float percentage = ((float)copiedSize / (float)filesize) * 100;
                     float percentageok = (float)Math.Round(percentage * 100) / 100;
                     Console.Write("\r   Transferring {0} bytes of {1} - {2}%", copiedSize, filesize, percentageok);
                 }
@@ -303,7 +300,7 @@ namespace nscb_mtp
                 {
                     if (filesize != -1)
                     {
-                        float percentage = ((float)copiedSize / (float)filesize) * (float)100;
+                        float percentage = ((float)copiedSize / (float)filesize) * 100;
                         float percentageok = (float)Math.Round(percentage * 100) / 100;
                         Console.Write("\r   Transferring {0} bytes of {1} - {2}", copiedSize, filesize, percentageok.ToString() + "%   ");
                     }
